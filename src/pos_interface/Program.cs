@@ -128,6 +128,10 @@ namespace pos_interface
                 case "--console":
                     ConsoleMode();
                     break;
+                case "-t":
+                case "--task":
+                    g.WriteLog(IsServiceRunning() ? "Service is running" : "Service is not running");
+                    break;
                 default:
                     PrintUsage();
                     break;

@@ -186,6 +186,7 @@ namespace pos_interface.Tests
         public void CommandLineSwitches()
         {
             Assert.Contains("-c, --console   : runs the server in console mode", Run("--wrong"));
+            Assert.Equal("Service is not running", Run("-t").Trim());
         }
     }
 }
