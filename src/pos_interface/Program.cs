@@ -18,6 +18,8 @@ namespace pos_interface
         static List<Dictionary<string, string>> accounts = new List<Dictionary<string, string>>();
         static bool pleaseStop = false;
         static Library.G g = null;
+        static TcpListener listener = null;
+        static object accountsLock = new object();
 
         public Program()
         {
@@ -67,7 +69,7 @@ namespace pos_interface
                             g.WriteLog("Service Stopping");
                             try
                             {
-                                serviceCtl.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0,0,5000));
+                                serviceCtl.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 5));
                             }
                             catch
                             {
@@ -111,7 +113,7 @@ namespace pos_interface
                             g.WriteLog("Service Stopping");
                             try
                             {
-                                serviceCtl.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 5000));
+                                serviceCtl.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 5));
                             }
                             catch
                             {
@@ -275,7 +277,8 @@ namespace pos_interface
         protected override void OnStop()
         {
             pleaseStop = true;
-            run.Abort();                          
+            run.Abort();
+            listener.Stop();
         }
 
         private static void write(string message)
@@ -286,7 +289,6 @@ namespace pos_interface
 
         static void TCPServer()
         {
-            TcpListener listener = null;
             g = new Library.G("pos", "pos.txt", Library.G.getExecutablePath());
             int port = int.Parse(g.getConfig("port", "5100"));
             write(Library.G.getAssemblyVersion());
@@ -302,6 +304,7 @@ namespace pos_interface
 
                 // Create thread to handle communication 
                 Thread t = new Thread(new ParameterizedThreadStart(BePozConnection));
+                t.IsBackground = true;
                 t.Start(client);
             }
             listener.Stop();                
@@ -350,6 +353,7 @@ namespace pos_interface
                         catch (Exception ex)
                         {                            
                             write("Exception:" + ex.Message);
+                            tcpClient.Close();
                             asking = false;
                             return;
                         }                        
@@ -369,14 +373,18 @@ namespace pos_interface
 
                         try
                         {
-                            File.Copy(satinHome + "external\\satin-accounts.txt", satinHome + "external\\satin-accounts.tmp", true);
-                            accounts = loadAccounts(satinHome + "external\\satin-accounts.tmp");                            
+                            lock (accountsLock)
+                            {
+                                File.Copy(satinHome + "external\\satin-accounts.txt", satinHome + "external\\satin-accounts.tmp", true);
+                                accounts = loadAccounts(satinHome + "external\\satin-accounts.tmp");
+                            }
                         }
                         catch (Exception ex)
                         {
                             write("Error reading pos accounts file: " + ex.Message);
-                            tcpClient.Close();
                             reply = "PA|ASUR|CTSERVER ERROR|";
+                            socket.Send(System.Text.Encoding.ASCII.GetBytes((char)2 + reply + (char)3));
+                            tcpClient.Close();
                             allowed = false;
                             return;
                         }
@@ -496,6 +504,7 @@ namespace pos_interface
                         break;
                     }
                 }
+                tcpClient.Close();
 
             }
             catch (Exception ex)
@@ -539,8 +548,8 @@ namespace pos_interface
                     message = message + "item code=S" + counter.ToString() +"|";
                     if (command.ContainsKey("S" + counter.ToString())) message = message + "amount=" + total.ToString("F2") + "|";
                     if (command.ContainsKey("C#")) message = message + "check number=" + command["C#"] + "|";
-                    if (command.ContainsKey("DA")) message = message + "date=20" + command["DA"].Substring(0, 2) + "-" + command["DA"].Substring(2, 2) +"-" + command["DA"].Substring(4, 2) + "|";
-                    if (command.ContainsKey("TI")) message = message + "time=" + command["TI"].Substring(0, 2) + ":" + command["TI"].Substring(2, 2) +":" + command["TI"].Substring(4, 2) + "|";
+                    if (command.ContainsKey("DA") && command["DA"].Length >= 6) message = message + "date=20" + command["DA"].Substring(0, 2) + "-" + command["DA"].Substring(2, 2) +"-" + command["DA"].Substring(4, 2) + "|";
+                    if (command.ContainsKey("TI") && command["TI"].Length >= 6) message = message + "time=" + command["TI"].Substring(0, 2) + ":" + command["TI"].Substring(2, 2) +":" + command["TI"].Substring(4, 2) + "|";
 
                     write(message);
                     StreamWriter sw = new StreamWriter(File.Open(g.filepath + "external\\POS" + trans + ".txt", FileMode.Create));                    

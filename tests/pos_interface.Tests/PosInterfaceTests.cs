@@ -127,6 +127,19 @@ namespace pos_interface.Tests
             Assert.Equal("PL|ID7|WS2|SO3|RN101|G#5001|GNJohn Smith|", Ask(pos, "PR|PI101|ID7|WS2|SO3|"));
             Assert.Equal("PL|RN102|G#5002|GNMary Jones|", Ask(pos, "PR|PIjOnEs|"));
             Assert.Equal("PA|ID8|ASNG|CTINVALID ROOM|", Ask(pos, "PR|PI999|ID8|"));
+
+            // Tills asking at the same time all find the guest
+            string[] replies = new string[200];
+            Thread[] tills = Enumerable.Range(0, 4).Select(till => new Thread(() =>
+            {
+                Socket other = Connect();
+                Read(other);
+                for (int i = till; i < replies.Length; i += 4)
+                    if ((replies[i] = Ask(other, "PR|PI101|")) == null) break;
+            })).ToArray();
+            foreach (Thread t in tills) t.Start();
+            foreach (Thread t in tills) t.Join();
+            Assert.All(replies, r => Assert.Equal("PL|RN101|G#5001|GNJohn Smith|", r));
         }
 
         [Fact]
@@ -150,6 +163,11 @@ namespace pos_interface.Tests
                 "type=posting|room=102|account number=5002|sales outlet=4|item code=S1|amount=2.50|check number=13|date=2026-12-14|time=23:16:00|" },
                 files.Select(f => Regex.Replace(File.ReadAllText(f).Trim(), "serial number=\\d+\\|", "")).OrderBy(b => b));
             Assert.Contains("port=" + port, File.ReadAllLines(Path.Combine(folder, "pos.txt")));
+
+            // A short date or time is left out, the sale is still written and the server goes on
+            Assert.Equal("PA|ASOK|RN103|DA2612|TI1015|", Ask(pos, "PR|RN103|S1100|DA2612|TI1015|"));
+            WaitFor(() => File.Exists(Path.Combine(external, "POS000004.txt")));
+            Assert.Equal("type=posting|serial number=000004|room=103|item code=S1|amount=1.00|", File.ReadAllText(Path.Combine(external, "POS000004.txt")).Trim());
         }
 
         [Fact]
@@ -166,7 +184,20 @@ namespace pos_interface.Tests
         {
             Socket pos = StartConsole();
             Read(pos);
-            Assert.Null(Ask(pos, "PR|PI101|"));
+            Assert.Equal("PA|ASUR|CTSERVER ERROR|", Ask(pos, "PR|PI101|"));
+            Assert.Null(Read(pos));
+        }
+
+        [Fact]
+        public void ServerClosesConnectionsThePosEndsOrLeavesIdle()
+        {
+            Socket pos = StartConsole();
+            Read(pos);
+            pos.Shutdown(SocketShutdown.Send);
+            Assert.Null(Read(pos));
+            Socket idle = Connect();
+            Read(idle);
+            Assert.Null(Read(idle));
         }
 
         [Fact]
@@ -174,11 +205,13 @@ namespace pos_interface.Tests
         {
             File.WriteAllText(Path.Combine(external, "satin-accounts.txt"), Accounts);
             Start("mono-service", "-l:service.lock pos_interface.exe").WaitForExit();
-            using (Socket pos = Connect()) Assert.StartsWith("LS|", Read(pos));
+            Socket pos = Connect();
+            Assert.StartsWith("LS|", Read(pos));
 
+            // A POS still connected does not keep the stopped service alive
             Process service = Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(folder, "service.lock"))));
             Process.Start("kill", service.Id.ToString()).WaitForExit();
-            Assert.True(service.WaitForExit(20000));
+            Assert.True(service.WaitForExit(4000));
             Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
         }
 
