@@ -196,7 +196,7 @@ namespace pos_interface
             ServiceController[] services = ServiceController.GetServices();
             foreach (ServiceController s in services)
             {
-                if (s.ServiceName == "Satin Pos")
+                if (s.ServiceName == serviceName)
                 {
                     return s;
                 }
@@ -209,7 +209,7 @@ namespace pos_interface
         /// </summary>
         private void InitializeComponent()
         {
-            ServiceName = "Satin Pos";
+            ServiceName = serviceName;
         }
 
         /// <summary>
