@@ -560,25 +560,25 @@ namespace pos_interface
         }
 
 
-        static List<Dictionary<string, string>> loadAccounts(string Path)
+        static List<Dictionary<string, string>> loadAccounts(string path)
         {
             List<Dictionary<string, string>> result = new List<Dictionary<string, string>>();
-            StreamReader sr = new StreamReader(File.Open(Path, FileMode.Open));
+            StreamReader sr = new StreamReader(File.Open(path, FileMode.Open));
             while (!sr.EndOfStream)
             {
-                string v = sr.ReadLine();
-                string[] b = v.Split(new char[] { '|' });
+                string line = sr.ReadLine();
+                string[] fields = line.Split(new char[] { '|' });
 
-                Dictionary<string, string> rd = new Dictionary<string, string>();
+                Dictionary<string, string> account = new Dictionary<string, string>();
 
-                foreach (string b1 in b)
+                foreach (string field in fields)
                 {
-                    string[] c = b1.Split(new char[] { '=' });
-                    if (c.Length == 2) rd.Add(c[0], c[1]);
+                    string[] pair = field.Split(new char[] { '=' });
+                    if (pair.Length == 2) account.Add(pair[0], pair[1]);
 
                 }
 
-                result.Add(rd);
+                result.Add(account);
             }
             sr.Close();
             return result;
