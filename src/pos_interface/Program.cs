@@ -177,7 +177,7 @@ namespace pos_interface
             int counter = 0;
             while (serviceController.Status != newStatus && counter < 60)
             {
-                System.Threading.Thread.Sleep(500);                
+                Thread.Sleep(500);                
                 serviceController.Refresh();
                 counter++;
                 Console.Write(".");
@@ -590,7 +590,7 @@ namespace pos_interface
             List<Dictionary<string, string>> result = new List<Dictionary<string, string>>();
             try
             {
-                char[] delimiters = new char[] { '|', (char)01, (char)02, (char)3 };
+                char[] delimiters = new char[] { '|', (char)1, (char)2, (char)3 };
                 string[] fields = data.Split(delimiters);
                 Dictionary<string, string> block = new Dictionary<string, string>();
 
