@@ -221,7 +221,7 @@ namespace pos_interface
         }
 
         /// <summary>
-        /// Printf command line options
+        /// Prints command line options
         /// </summary>
         static void PrintUsage()
         {
@@ -235,7 +235,7 @@ namespace pos_interface
         }
 
         /// <summary>
-        /// Printf header
+        /// Prints header
         /// </summary>
         static void PrintHeader()
         {
@@ -246,7 +246,7 @@ namespace pos_interface
         }
 
         /// <summary>
-        /// Stub for unhandled exception logger
+        /// Unhandled exception logger
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
@@ -409,7 +409,7 @@ namespace pos_interface
                                     {
                                         reply = "";
                                     }
-                                    else if (command["XX"] == "PR")  // Price Reguest 
+                                    else if (command["XX"] == "PR")  // Price Request 
                                     {
 
                                         if (command.ContainsKey("PI"))
@@ -500,7 +500,7 @@ namespace pos_interface
                     }
                     else
                     {
-                        // Did not receive anythign thread should terminate
+                        // Did not receive anything thread should terminate
                         break;
                     }
                 }
@@ -523,7 +523,7 @@ namespace pos_interface
         {
             Dictionary<string, string> command = (Dictionary<string, string>)oCommand;
 
-            for (int counter = 1; counter < 10; counter++) // Up to ten sales per message
+            for (int counter = 1; counter < 10; counter++) // Up to nine sales per message
             {
                 if (command.ContainsKey("S" + counter.ToString()))
                 {
